@@ -61,7 +61,7 @@ namespace RepeatPayments
         public static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions)
         {
             var list = new List<CodeInstruction>();
-            foreach (var i in instructions) list.Add(new CodeInstruction(i));
+            foreach (var instruction in instructions) list.Add(new CodeInstruction(instruction));
             var rewrite = new List<int>();
             var verified = new HashSet<string>(StringComparer.Ordinal);
             // The bound keeps the five-instruction window (string, limit, ldarg.0, ldfld,
