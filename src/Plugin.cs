@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Reflection;
 using System.Reflection.Emit;
 using BepInEx;
 using HarmonyLib;
@@ -74,12 +75,12 @@ namespace RepeatPayments
                 if (!IsSupportedLimit(list[i + 1])) continue;
                 if (list[i + 2].opcode != OpCodes.Ldarg_0) continue;
                 if (list[i + 3].opcode != OpCodes.Ldfld) continue;
-                var callState = list[i + 3].operand as System.Reflection.FieldInfo;
+                var callState = list[i + 3].operand as FieldInfo;
                 // Types are matched by name because the game types are only resolved at runtime by
                 // name, not referenced.
                 if (callState == null || callState.Name != "sentinelCallState" || callState.DeclaringType == null || callState.DeclaringType.Name != "VictimCall") continue;
                 if (list[i + 4].opcode != OpCodes.Callvirt) continue;
-                var method = list[i + 4].operand as System.Reflection.MethodInfo;
+                var method = list[i + 4].operand as MethodInfo;
                 if (method == null || method.Name != "SetMaxCompletions" || method.DeclaringType == null || method.DeclaringType.Name != "ConversationScamSession") continue;
                 var p = method.GetParameters();
                 if (method.ReturnType != typeof(void) || p.Length != 3 || p[0].ParameterType != typeof(string) || p[1].ParameterType != typeof(int) || p[2].ParameterType.Name != "SentinelCallState") continue;
