@@ -42,7 +42,7 @@ namespace RepeatPayments
             }
             catch (Exception e)
             {
-                // A throw from the transpiler or the check below lands here, and unpatching leaves
+                // A throw from the transpiler or the check above lands here, and unpatching leaves
                 // the game method as it was.
                 if (harmony != null) harmony.UnpatchSelf();
                 Logger.LogError("Repeat Payments could not activate. " + e);

@@ -98,7 +98,8 @@ namespace RepeatPayments
             return new[] { call.Session.MaxCompletions["gift-card"], call.Session.MaxCompletions["credit-card"] };
         }
 
-        // The stand-in method's own instructions with the credit-card call's kind and limit replaced.
+        // Runs the transpiler on the stand-in method's own instructions, with the credit-card call's kind
+        // and limit replaced.
         private static List<CodeInstruction> Rewrite(string kind, string limitOpCode, int limit)
         {
             var code = PatchProcessor.GetOriginalInstructions(Target);
